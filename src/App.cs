@@ -231,6 +231,7 @@ namespace USB_Encrypt_App
         private Mutex mutex = new Mutex(true, "{EF110427-1E1B-4AAA-9A04-852698F56777}");
         public static ApplicationSettings appSettings = new ApplicationSettings();
         protected static readonly string UpdaterName = "A-Cipher updater.exe";
+        public static readonly string SystemName = "A-Cipher";
         public static bool BlockSendto = false;
         public static EnterLicense license = new EnterLicense();
         public static bool TrayControlActive = false;
