@@ -69,6 +69,7 @@ namespace USB_Encrypt_App
                 else
                 {
                     Settings = new AppSettings(false);
+                    App.settings = Settings;
                     Settings.Show();
                     Settings.Focus();
                     App.SettingsShown = true;
