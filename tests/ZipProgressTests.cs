@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Ionic.Zip;
 using USB_Encrypt_App.Classes;
