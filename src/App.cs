@@ -398,6 +398,7 @@ namespace USB_Encrypt_App
                 {
                     ActiveWorker.CancelAsync();
                     ActiveWorker = null;
+                    Watcher?.Dispose();
                 }
             }
             else
@@ -480,7 +481,9 @@ namespace USB_Encrypt_App
             bool helper = true;
             ProcessTimer.Stop();
             
+            ReadWriteLock.EnterReadLock();
             var arr = FilePaths.ToArray();
+            ReadWriteLock.ExitReadLock();
             foreach (string file in arr)
             {
                 FileInfo info = new FileInfo(file);
@@ -512,6 +515,16 @@ namespace USB_Encrypt_App
                 }
                 catch
                 {
+                    // A path deleted before the timer fired leaves the queue; the rest is checked
+                    // again on the next tick.
+                    if (!File.Exists(file) && !Directory.Exists(file))
+                    {
+                        ReadWriteLock.EnterWriteLock();
+                        FilePaths.Remove(file);
+                        ReadWriteLock.ExitWriteLock();
+                        helper = false;
+                        continue;
+                    }
                     FileAttributes attrs = File.GetAttributes(file);
                     if (attrs.HasFlag(FileAttributes.ReadOnly))
                     {
@@ -522,7 +535,6 @@ namespace USB_Encrypt_App
                             FileStream st = infos.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                             st.Close();
                             File.SetAttributes(file, attrs);
-                            helper = true;
                         }
                         catch
                         {
@@ -543,9 +555,12 @@ namespace USB_Encrypt_App
 
             if (helper)
             {
-                FilePaths.Clear();
+                // Only the checked paths leave the queue; a path added meanwhile waits for the next tick.
+                ReadWriteLock.EnterWriteLock();
+                FilePaths.RemoveAll(path => arr.Contains(path));
+                fileCountList.RemoveAll(entry => arr.Contains(entry.Key));
+                ReadWriteLock.ExitWriteLock();
                 var fw = new Encrypter();
-                fileCountList.Clear();
                 fw.ZipFiles(arr, appSettings.WatchPath    , true);
             }
             else
@@ -557,7 +572,7 @@ namespace USB_Encrypt_App
         private static bool CanReadRecursive(string folder)
         {
 
-            var arr = Directory.GetFiles(folder);
+            var arr = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
             {
                 foreach (var file in arr)
                 {
