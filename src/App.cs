@@ -249,7 +249,7 @@ namespace USB_Encrypt_App
             shortcut.WindowStyle = 1;
             shortcut.Description = "A-Cipher起動";
             shortcut.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            shortcut.IconLocation = Path.Combine(Environment.CurrentDirectory, "key.ico");
+            shortcut.IconLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "key.ico");
 
             shortcut.Save();
         }
@@ -264,7 +264,7 @@ namespace USB_Encrypt_App
             shortcut.WindowStyle = 1;
             shortcut.Description = "A-Cipherで暗号化する";
             shortcut.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            shortcut.IconLocation = Path.Combine(Environment.CurrentDirectory, "key.ico");
+            shortcut.IconLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "key.ico");
 
             shortcut.Save();
         }
@@ -335,7 +335,7 @@ namespace USB_Encrypt_App
             {
                 StartInfo = new ProcessStartInfo()
                 {
-                    FileName = Path.Combine(Environment.CurrentDirectory, UpdaterName),
+                    FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UpdaterName),
                     Arguments = arg,
                     CreateNoWindow=true,
                     RedirectStandardOutput = true,
@@ -379,7 +379,7 @@ namespace USB_Encrypt_App
             {
                 StartInfo = new ProcessStartInfo()
                 {
-                    FileName = UpdaterName,
+                    FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UpdaterName),
                     Arguments = arg,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = true,

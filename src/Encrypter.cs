@@ -232,8 +232,7 @@ namespace USB_Encrypt_App
                 zipper.TempFileFolder = Path.GetTempPath().ToString();
                 zipper.EmitTimesInWindowsFormatWhenSaving = true;
 
-                // IconFile is resolved against the current working directory, not the executable's
-                // folder.
+                // IconFile is read from the executable's folder.
                 SelfExtractorSaveOptions options = new SelfExtractorSaveOptions
                 {
                     Description = App.SystemName + "暗号化ファイル",
@@ -241,7 +240,7 @@ namespace USB_Encrypt_App
                     RemoveUnpackedFilesAfterExecute = Settings.Default.DeleteArchiveAfterDecryption,
                     DeleteArchive = Settings.Default.DeleteArchiveAfterDecryption,
                     DefaultExtractDirectory = ".\\",
-                    IconFile = System.IO.Path.Combine(System.Environment.CurrentDirectory, "archive.ico"),
+                    IconFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "archive.ico"),
                     Flavor = SelfExtractorFlavor.WinFormsApplication,
                     Quiet = false,
                     ProductName = App.SystemName,

@@ -80,9 +80,8 @@ namespace USB_Encrypt_App
             this.notifyIcon.ContextMenu = this.contextMenu1;
 
             // アイコンファイルをハンドルに代入
-            this.IconHandles = new Dictionary<string, Icon> { { "KeyIcon", new Icon(Path.Combine(Environment.CurrentDirectory, "key.ico")) } };
-            // key.ico is read from the current working directory, not from the executable's
-            // folder.
+            this.IconHandles = new Dictionary<string, Icon> { { "KeyIcon", new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "key.ico")) } };
+            // key.ico is read from the executable's folder, whatever the working directory.
             this.notifyIcon.Icon = this.IconHandles["KeyIcon"];
 
             // タスクトレイアイコンを表示
