@@ -176,7 +176,9 @@ namespace USB_Encrypt_App
         /// <param name="newPath">暗号化ファイルのパス</param>
         private void Zip(string[] files, string pass, string newPath)
         {
-            using (ZipFile zipper = new ZipFile())
+            // Not a using block: the save runs on a pool thread after Zip returns, and that thread
+            // disposes the archive object once the save is over.
+            ZipFile zipper = new ZipFile();
             {
                 // AES-256 is applied only when the output type is not ".zip". Otherwise the
                 // library's default password encryption applies.
@@ -226,6 +228,8 @@ namespace USB_Encrypt_App
                     {
                         System.Console.WriteLine(file);
                         App.WriteLog(ex);
+                        // Not in the archive, so it is not deleted afterwards either.
+                        files = files.Where(f => f != file).ToArray();
                     }
                 }
 
@@ -258,9 +262,9 @@ namespace USB_Encrypt_App
                 // below and Task.Start throws on a task that is already running.
                 Task zipProg = pwindow.ZipProcess(zipper, newPath, options, prog);
 
-                // Only set after the archive task finishes without throwing. On failure it stays
-                // unset, so the checksum record, source deletion, history entry and password
-                // hand-off are all skipped.
+                // Set when the archive task ends. On failure the task has not run to completion, so
+                // the checksum record, source deletion, history entry and password hand-off are all
+                // skipped.
                 var _reset = new ManualResetEvent(false);
                 ThreadPool.QueueUserWorkItem(new WaitCallback(
                     (sender) =>
@@ -276,6 +280,7 @@ namespace USB_Encrypt_App
                         }
                         catch (Exception error)
                         {
+                            _reset.Set();
                             System.Console.WriteLine(error);
                             App.WriteLog(error);
                             // The progress window was created on the UI thread, so it is closed
@@ -297,6 +302,10 @@ namespace USB_Encrypt_App
                             );
                             App.CloseAfterSendTo();
                         }
+                        finally
+                        {
+                            zipper.Dispose();
+                        }
                     }
                 ));
 
@@ -306,6 +315,10 @@ namespace USB_Encrypt_App
                     (sender) =>
                     {
                         _reset.WaitOne();
+                        if (zipProg.Status != TaskStatus.RanToCompletion)
+                        {
+                            return;
+                        }
 
                         // 暗号化ファイルのチェックサムを取得
                         string checksum = GetFileChecksum(newPath);
