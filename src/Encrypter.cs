@@ -55,6 +55,9 @@ namespace USB_Encrypt_App
         [DllImport("user32.dll")]
         internal static extern bool SetClipboardData(uint uFormat, IntPtr data);
 
+        [DllImport("user32.dll")]
+        internal static extern bool EmptyClipboard();
+
         public Encrypter()
         {
             OutputFormat = App.appSettings.FileType;
@@ -565,9 +568,9 @@ namespace USB_Encrypt_App
                    System.Windows.Forms.MessageBoxDefaultButton.Button1,
                    System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly
                 );
-                // The password goes into the mailto body as is. If Process.Start throws, the
+                // The password is escaped for the mailto body. If Process.Start throws, the
                 // clipboard path runs with the failure message.
-                Process.Start("mailto:?subject=" + App.SystemName + " Password&body=" + password);
+                Process.Start("mailto:?subject=" + App.SystemName + " Password&body=" + Uri.EscapeDataString(password));
                 App.CloseAfterSendTo();
             }
             catch (Exception e)
@@ -584,10 +587,9 @@ namespace USB_Encrypt_App
         private void AttachToClipboard(string password, bool afterfail = false)
         {
             // A zero owner handle opens the clipboard for the current task without a window.
-            OpenClipboard(IntPtr.Zero);
             // The buffer from StringToHGlobalUni is UTF-16, and format 13 must match it. After a
             // successful SetClipboardData the system owns that memory.
-            SetClipboardData(13, Marshal.StringToHGlobalUni(password));
+            bool copied = OpenClipboard(IntPtr.Zero) && EmptyClipboard() && SetClipboardData(13, Marshal.StringToHGlobalUni(password));
             CloseClipboard();
 
             string extext = "";
@@ -601,6 +603,10 @@ namespace USB_Encrypt_App
             {
                 // The failure text replaces the normal one, including the ".ex" rename hint.
                 message = "メーラーが起動できませんでした。\n復号キーをクリップボードに保存しますので、ご注意ください。";
+            }
+            if (!copied)
+            {
+                message = "ファイルの暗号化を完了しました。\n復号キーをクリップボードに保存できませんでした。";
             }
 
             System.Windows.Forms.MessageBox.Show(
