@@ -137,7 +137,7 @@ namespace USB_Encrypt_App
 
                     if (paths.Count() > 0)
                     {
-                        string parent = Path.GetDirectoryName(paths[0]).ToLower();
+                        string parent = (Path.GetDirectoryName(paths[0]) ?? paths[0]).ToLower();
                         string watch = appSettings.WatchPath.ToLower();
                         bool watchedFolder = false;
                         if (!string.IsNullOrEmpty(appSettings.WatchPath) && !string.IsNullOrWhiteSpace(appSettings.WatchPath))

@@ -173,7 +173,9 @@ namespace USB_Encrypt_App
             }
 
             //Check if auto-encryption before encrypting
-            var dir = Path.GetDirectoryName(fileArr[0]).ToLower();
+            // A dropped drive root has no parent folder, so the root itself is the target.
+            var target = Path.GetDirectoryName(fileArr[0]) ?? fileArr[0];
+            var dir = target.ToLower();
             var watchDir = App.appSettings.WatchPath.ToLower();
             if (!string.IsNullOrEmpty(App.appSettings.WatchPath) &&
                 !string.IsNullOrWhiteSpace(App.appSettings.WatchPath))
@@ -201,7 +203,7 @@ namespace USB_Encrypt_App
             }
 
             //Encryption without auto-encryption is done in the same directory as the original file.
-            ec.ZipFiles(fileArr, Path.GetDirectoryName(fileArr[0]), false);
+            ec.ZipFiles(fileArr, target, false);
         }
 
         //Event from button in this page
