@@ -334,11 +334,11 @@ namespace USB_Encrypt_App
             if (fbd.ShowDialog() == Forms.DialogResult.OK)
             {
                 WatchPathText.Text = fbd.SelectedPath;
-                fbd.Dispose();
                 // Passing true shows the error for a rejected folder and puts the stored path
                 // back.
                 ValidateSettings(true);
             }
+            fbd.Dispose();
         }
 
         /// <summary>

@@ -213,8 +213,8 @@ namespace USB_Encrypt_App
             if (dialog.ShowDialog() == Forms.DialogResult.OK)
             {
                 NameInput.Text = dialog.FileName;
-                dialog.Dispose();
             }
+            dialog.Dispose();
         }
     }
 }
