@@ -438,7 +438,7 @@ namespace USB_Encrypt_App
             try
             {
                 ActiveWorker.WorkerSupportsCancellation = true;
-                ActiveWorker.DoWork += BackgoundWorker1_DoWork;
+                ActiveWorker.DoWork += ActiveWorker_DoWork;
                 ActiveWorker.RunWorkerAsync();
             }
             catch
@@ -452,7 +452,7 @@ namespace USB_Encrypt_App
         public static FileSystemWatcher Watcher;
         public static List<KeyValuePair<string, int>> fileCountList = new List<KeyValuePair<string, int>>();
         
-        private static void BackgoundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private static void ActiveWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             string path = USB_Encrypt_App.Properties.Settings.Default.WatchPath;
 
