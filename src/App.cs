@@ -156,7 +156,6 @@ namespace USB_Encrypt_App
                         if (!watchedFolder)
                         {
                             BlockSendto = true;
-                            var fw = new Encrypter();
                             Encrypter encrypter = new Encrypter();
                             encrypter.ZipFiles(paths, parent, false);
                         }
@@ -478,7 +477,7 @@ namespace USB_Encrypt_App
         public static List<string> FilePaths;
         private static void OnChanged()
         {
-            bool helper = true;
+            bool allReady = true;
             ProcessTimer.Stop();
             
             ReadWriteLock.EnterReadLock();
@@ -500,7 +499,7 @@ namespace USB_Encrypt_App
                         int fileCount = Directory.GetFiles(file, "*", SearchOption.AllDirectories).Length;
                         if (fileCount != fileCountList.Where(entry => entry.Key.Equals(file)).First().Value)
                         {
-                            helper = false;
+                            allReady = false;
                             fileCountList.Remove(fileCountList.Where(entry => entry.Key.Equals(file)).First());
                             fileCountList.Add(new KeyValuePair<string, int>(file, fileCount));
                         }
@@ -508,7 +507,7 @@ namespace USB_Encrypt_App
                         {
                             if (!CanReadRecursive(file))
                             {
-                                helper = false;
+                                allReady = false;
                             }
                         }
                     }
@@ -522,7 +521,7 @@ namespace USB_Encrypt_App
                         ReadWriteLock.EnterWriteLock();
                         FilePaths.Remove(file);
                         ReadWriteLock.ExitWriteLock();
-                        helper = false;
+                        allReady = false;
                         continue;
                     }
                     FileAttributes attrs = File.GetAttributes(file);
@@ -538,12 +537,12 @@ namespace USB_Encrypt_App
                         }
                         catch
                         {
-                            helper = false;
+                            allReady = false;
                         }
                     }
                     else
                     {
-                        helper = false;
+                        allReady = false;
                     }
                 }
                 finally
@@ -553,15 +552,15 @@ namespace USB_Encrypt_App
                 }
             }
 
-            if (helper)
+            if (allReady)
             {
                 // Only the checked paths leave the queue; a path added meanwhile waits for the next tick.
                 ReadWriteLock.EnterWriteLock();
                 FilePaths.RemoveAll(path => arr.Contains(path));
                 fileCountList.RemoveAll(entry => arr.Contains(entry.Key));
                 ReadWriteLock.ExitWriteLock();
-                var fw = new Encrypter();
-                fw.ZipFiles(arr, appSettings.WatchPath    , true);
+                var encrypter = new Encrypter();
+                encrypter.ZipFiles(arr, appSettings.WatchPath, true);
             }
             else
             {
