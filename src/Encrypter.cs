@@ -42,7 +42,7 @@ namespace USB_Encrypt_App
         /// The history archive lives under roaming AppData. A ".tmp" sibling briefly holds its
         /// plain text.
         /// </summary>
-        private readonly string KeyFilePass = System.IO.Path.Combine(
+        private readonly string KeyFilePath = System.IO.Path.Combine(
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
                 App.SystemName, "keydata");
 
@@ -462,15 +462,15 @@ namespace USB_Encrypt_App
             keydata = string.Join("||@||", keyfile.ToArray());
             // The record list is staged as plain text beside the history file, and that staging
             // file is deleted once the encrypted archive is saved.
-            File.WriteAllText(KeyFilePass + ".tmp", keydata);
+            File.WriteAllText(KeyFilePath + ".tmp", keydata);
             using (ZipFile zipKey = new ZipFile())
             {
                 zipKey.Encryption = EncryptionAlgorithm.WinZipAes256;
                 zipKey.Password = hash;
-                zipKey.AddFile(KeyFilePass + ".tmp", "");
+                zipKey.AddFile(KeyFilePath + ".tmp", "");
                 // Rewrites the whole history archive each time. It is never appended in place.
-                zipKey.Save(KeyFilePass);
-                File.Delete(KeyFilePass + ".tmp");
+                zipKey.Save(KeyFilePath);
+                File.Delete(KeyFilePath + ".tmp");
             }
         }
 
@@ -484,12 +484,12 @@ namespace USB_Encrypt_App
             List<string> keyfile = new List<string>();
             // A missing history file gives an empty list, not null. Callers rely on null meaning
             // only "present but unreadable".
-            if (File.Exists(KeyFilePass))
+            if (File.Exists(KeyFilePath))
             {
                 List<byte[]> keydatas = new List<byte[]>();
                 try
                 {
-                    using (ZipFile readKey = ZipFile.Read(KeyFilePass))
+                    using (ZipFile readKey = ZipFile.Read(KeyFilePath))
                     {
                         readKey.Password = hash;
                         foreach (ZipEntry entry in readKey)
