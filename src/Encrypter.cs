@@ -894,7 +894,7 @@ namespace USB_Encrypt_App
         public static bool IsValidPath(string path)
         {
             // UNCドライブかどうか
-            bool fileAssocRegistered = false;
+            bool isNetDrive = false;
             bool isUncFile = false;
             bool isBaseRootPath = false;
             bool isCDDrive = false;
@@ -914,8 +914,7 @@ namespace USB_Encrypt_App
             // UNCドライブかどうか
             try
             {
-                // This flag holds the UNC-drive result, despite its name.
-                fileAssocRegistered = new DriveInfo(path).IsUncDrive();
+                isNetDrive = new DriveInfo(path).IsUncDrive();
             }
             catch
             {
@@ -951,24 +950,24 @@ namespace USB_Encrypt_App
             {
                 // フォルダー情報無の場合、isBaseRootPathはfalseになる。
             }
-            bool ret = false;
+            bool isInvalid = false;
 
             //　CD/DVD/光学ドライブ出ないかどうかを検知
             if (isCDDrive)
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("CD/DVD/光学ドライブ以外の検知パスを指定してください。");
             }
             // ドライブ直下でないかどうかを検知
             else if (isBaseRootPath)
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("システムルート以外の検知パスを指定してください。");
             }
             // UNCパスかどうかを検知
-            else if (fileAssocRegistered || isUncFile)
+            else if (isNetDrive || isUncFile)
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("ネットワークパス以外の検知パスを指定してください。");
             }
             // windowsディレクトリ
@@ -980,7 +979,7 @@ namespace USB_Encrypt_App
                 path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows).ToString().ToLower())
               )
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("システムフォルダー以外の検知パスを指定してください。");
             }
             // プログラムファイルの場所でないかどうかを検知
@@ -989,7 +988,7 @@ namespace USB_Encrypt_App
                 path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86).ToString().ToLower())
               )
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("プログラムファイル以外の検知パスを指定してください。");
             }
             // デスクトップの場所でないかどうかを検知
@@ -997,16 +996,16 @@ namespace USB_Encrypt_App
                 path.ToLower().Equals(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToString().ToLower() + "\\")
                )
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("デスクトップ以外の検知パスを指定してください。");
             }
             // ソフトウェアのデータを保存しているフォルダの場所でないかどうかを検知
             else if (path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).ToString().ToLower()))
             {
-                ret = true;
+                isInvalid = true;
                 Console.WriteLine("アプリケーションデータフォルダー以外の検知パスを指定してください。");
             }
-            return !ret;
+            return !isInvalid;
         }
 
         /// <summary>
