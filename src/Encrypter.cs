@@ -863,8 +863,7 @@ namespace USB_Encrypt_App
             string ret = "";
             string filename = Path.GetFileNameWithoutExtension(fullPath);
             // ディレクトリ内のファイルリストを取得
-            var fileList = System.IO.Directory.GetFiles(directory);
-            String before = "";
+            var existingFiles = System.IO.Directory.GetFiles(directory);
             String after = "";
 
             // The first pass tries the name with no suffix, then _1, _2 and so on. If "Docs.exe"
@@ -872,13 +871,13 @@ namespace USB_Encrypt_App
             do
             {
                 // ファイルパスは、ディレクトリ+ファイル名+拡張子からなる
-                ret = Path.Combine(directory, filename) + (before.Equals(string.Empty) ? "" : before) + after + App.appSettings.FileType;
+                ret = Path.Combine(directory, filename) + after + App.appSettings.FileType;
                 counter++;
                 after = "_" + counter.ToString();
 
                 // 既にファイル名が存在してなければ、whileを抜け、ファイルパスを返す
                 // ファイル名がかぶっていれば、_1をつけてなければ後ろに通し番号を追加している
-            } while (fileList.Contains(ret));
+            } while (existingFiles.Contains(ret));
 
 
             return ret;
