@@ -639,7 +639,7 @@ namespace USB_Encrypt_App
                     {
                         decryptFiles.Add(new DecryptInfo(key));
                     }
-                    string fchecksum = new Encrypter().GetFileChecksum(file);
+                    string fchecksum = GetFileChecksum(file);
 
                     // With no matching record, password and encoding stay null, and the first
                     // EncodingList entry is used.
@@ -834,7 +834,7 @@ namespace USB_Encrypt_App
                 {
                     decryptFiles.Add(new DecryptInfo(key));
                 }
-                string fchecksum = new Encrypter().GetFileChecksum(files[0]);
+                string fchecksum = GetFileChecksum(files[0]);
                 foreach (var dfile in decryptFiles)
                 {
                     if (dfile.IsFile(files[0], fchecksum))
