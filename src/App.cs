@@ -291,7 +291,7 @@ namespace USB_Encrypt_App
         {
             try
             {
-                string appFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString(), "A-Cipher");
+                string appFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "A-Cipher");
                 string[] files = Directory.GetFiles(appFolderPath);
 
                 foreach (var file in files)
@@ -708,7 +708,7 @@ namespace USB_Encrypt_App
 
         public static void WriteLog(Exception e)
         {
-            string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString(), "A-Cipher", "log.txt");
+            string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "A-Cipher", "log.txt");
             try
             {
                 if (!File.Exists(logPath))

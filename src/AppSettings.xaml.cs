@@ -541,7 +541,7 @@ namespace USB_Encrypt_App
                 DirectoryInfo di = new DirectoryInfo(path);
                 // Takes the system drive letter in lower case, e.g. "C:\Windows\system32" gives
                 // "c".
-                string drive_alphabet = Environment.GetFolderPath(Environment.SpecialFolder.System).ToString().ToLower().Substring(0, 1);
+                string drive_alphabet = Environment.GetFolderPath(Environment.SpecialFolder.System).ToLower().Substring(0, 1);
 
                 // Parent is null only for a root. So "C:\" on a "c" system drive is rejected, but
                 // "C:\Data" passes this check.
@@ -582,26 +582,26 @@ namespace USB_Encrypt_App
                 pathIsInvalid = true;
                 pathErrorMessage = "ネットワークパス以外の検知パスを指定してください。";
             }
-            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.System).ToString().ToLower()) ||
-                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86).ToString().ToLower()) ||
-                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows).ToString().ToLower()))
+            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.System).ToLower()) ||
+                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86).ToLower()) ||
+                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows).ToLower()))
             {
                 pathIsInvalid = true;
                 pathErrorMessage = "システムフォルダー以外の検知パスを指定してください。";
             }
-            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).Replace(" (x86)", "").ToString().ToLower()) ||
-                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).ToString().ToLower()))
+            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).Replace(" (x86)", "").ToLower()) ||
+                path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).ToLower()))
             {
                 pathIsInvalid = true;
                 pathErrorMessage = "プログラムファイル以外の検知パスを指定してください。";
             }
-            else if (path.ToLower().Equals(Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToString().ToLower()) || 
-                path.ToLower().Equals((Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToString().ToLower() + @"\")))
+            else if (path.ToLower().Equals(Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower()) || 
+                path.ToLower().Equals((Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower() + @"\")))
             {
                 pathIsInvalid = true;
                 pathErrorMessage = "デスクトップ以外の検知パスを指定してください。";
             }
-            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString().ToLower()))
+            else if (path.ToLower().StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToLower()))
             {
                 pathIsInvalid = true;
                 pathErrorMessage = "アプリケーションデータフォルダー以外の検知パスを指定してください。";

@@ -236,7 +236,7 @@ namespace USB_Encrypt_App
                     }
                 }
 
-                zipper.TempFileFolder = Path.GetTempPath().ToString();
+                zipper.TempFileFolder = Path.GetTempPath();
                 zipper.EmitTimesInWindowsFormatWhenSaving = true;
 
                 // IconFile is read from the executable's folder.
@@ -937,7 +937,7 @@ namespace USB_Encrypt_App
                 DirectoryInfo info = new DirectoryInfo(path);
                 // sysPath is just the drive letter of the system folder. Only that drive's root is
                 // rejected here, for example "C:\" whose Parent is null.
-                string sysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System).ToString().ToLower().Substring(0, 1);
+                string sysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System).ToLower().Substring(0, 1);
                 if (info.Parent == null &&
                     path.ToLower().StartsWith(sysPath)
                    )
@@ -973,9 +973,9 @@ namespace USB_Encrypt_App
             // windowsディレクトリ会の特定ディレクトリ会どうか
             // システムファイルの場所でないかどうかを検知
             else if (
-                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System).ToString().ToLower()) ||
-                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.SystemX86).ToString().ToLower()) ||
-                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows).ToString().ToLower())
+                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System).ToLower()) ||
+                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.SystemX86).ToLower()) ||
+                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows).ToLower())
               )
             {
                 isInvalid = true;
@@ -983,23 +983,23 @@ namespace USB_Encrypt_App
             }
             // プログラムファイルの場所でないかどうかを検知
             else if (
-                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).Replace(" (x86)", "").ToString().ToLower()) ||
-                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86).ToString().ToLower())
+                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).Replace(" (x86)", "").ToLower()) ||
+                path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86).ToLower())
               )
             {
                 isInvalid = true;
                 Console.WriteLine("プログラムファイル以外の検知パスを指定してください。");
             }
             // デスクトップの場所でないかどうかを検知
-            else if (path.ToLower().Equals(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToString().ToLower()) ||
-                path.ToLower().Equals(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToString().ToLower() + "\\")
+            else if (path.ToLower().Equals(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToLower()) ||
+                path.ToLower().Equals(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToLower() + "\\")
                )
             {
                 isInvalid = true;
                 Console.WriteLine("デスクトップ以外の検知パスを指定してください。");
             }
             // ソフトウェアのデータを保存しているフォルダの場所でないかどうかを検知
-            else if (path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).ToString().ToLower()))
+            else if (path.ToLower().StartsWith(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).ToLower()))
             {
                 isInvalid = true;
                 Console.WriteLine("アプリケーションデータフォルダー以外の検知パスを指定してください。");
