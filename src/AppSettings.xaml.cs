@@ -96,14 +96,12 @@ namespace USB_Encrypt_App
             // its checks until something is chosen.
             if (!Settings.FileEncryption.Equals(string.Empty))
             {
-                string fileencryption = Settings.FileEncryption;
-                EncryptionType.SelectedValue = fileencryption;
+                EncryptionType.SelectedValue = Settings.FileEncryption;
             }
 
             if (!Settings.FileType.Equals(string.Empty))
             {
-                string filetype = Settings.FileType;
-                FileType.SelectedValue = filetype;
+                FileType.SelectedValue = Settings.FileType;
             }
 
             // Falls back to the first listed encoding when the stored name is not in the list, so
@@ -189,7 +187,7 @@ namespace USB_Encrypt_App
         {
             // IsInitialized guards calls made while the XAML is still loading. If any box has no
             // selection, the whole block is skipped and Apply keeps its current state.
-            if (this.IsInitialized && (string)EncryptionType.SelectedValue != null && (string)FileType.SelectedValue != null && EncodingType.SelectedValue != null)
+            if (this.IsInitialized && EncryptionType.SelectedValue != null && FileType.SelectedValue != null && EncodingType.SelectedValue != null)
             {
                 //現在の設定値を取得
                 string crnt_EncType = (string)EncryptionType.SelectedValue;
