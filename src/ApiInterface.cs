@@ -72,9 +72,7 @@ namespace USB_Encrypt_App
                 {
                     var response = await client.GetAsync(url);
                     return response.IsSuccessStatusCode &&
-                           await response.Content.ReadAsStringAsync() == "true"
-                        ? true
-                        : false;
+                           await response.Content.ReadAsStringAsync() == "true";
                 }
                 catch (HttpRequestException ex)
                 {
