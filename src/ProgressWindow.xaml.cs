@@ -27,9 +27,9 @@ namespace USB_Encrypt_App
 
         public Task ZipProcess(ZipFile dzip, string newPath, SelfExtractorSaveOptions options, ZipProgress prog)
         {
-            int P = 0;
-            string S = "";
-            int PT = 0;
+            int percentage = 0;
+            string progressText = "";
+            int percentageTotal = 0;
             dzip.SaveProgress += delegate (object o, SaveProgressEventArgs args)
             {
                 // Errors are logged here so that a failed progress update does not escape into the
@@ -38,13 +38,13 @@ namespace USB_Encrypt_App
                 {
                     if (prog.Update(args) && this.IsInitialized)
                     {
-                        P = prog.Percentage;
-                        PT = prog.PercentageTotal;
-                        S = prog.GetProgressString();
+                        percentage = prog.Percentage;
+                        percentageTotal = prog.PercentageTotal;
+                        progressText = prog.GetProgressString();
                         UpdateProgress updateProgress = new UpdateProgress(this.SetProgress);
                         // SaveProgress fires on the thread running the save, so the controls are
                         // updated through the UI dispatcher.
-                        Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => updateProgress(P, PT, S)));
+                        Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => updateProgress(percentage, percentageTotal, progressText)));
                     }
                 }
                 catch (Exception e)
