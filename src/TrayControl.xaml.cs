@@ -17,11 +17,11 @@ namespace USB_Encrypt_App
         /// タスクトレイアイコン
         /// </summary>
         public NotifyIcon notifyIcon;
-        private ContextMenu contextMenu1;
-        private MenuItem menuItem1;
-        private MenuItem menuItem2;
-        private MenuItem menuItem3;
-        private MenuItem menuItem4;  // 監視を一時停止する項目
+        private ContextMenu contextMenu;
+        private MenuItem menuItemOpen;
+        private MenuItem menuItemSettings;
+        private MenuItem menuItemExit;
+        private MenuItem menuItemPause;  // 監視を一時停止する項目
         private MenuItem menuSeparator;  // 一時停止するメニューが表示のとき区切り線を表示する
         private MenuItem menuItemLicense; // ライセンスウィンドウを開く
         /// <summary>
@@ -43,18 +43,18 @@ namespace USB_Encrypt_App
         protected override void OnInitialized(EventArgs e)
         {
             // タスクトレイアイコンの表示設定
-            this.contextMenu1 = new ContextMenu();
+            this.contextMenu = new ContextMenu();
             this.notifyIcon = new NotifyIcon();
-            this.menuItem1 = new MenuItem() { Text = "開く" };
-            this.menuItem1.Click += new System.EventHandler(this.OpenMainWindow);
-            this.menuItem2 = new MenuItem() { Text = "設定" };
-            this.menuItem2.Click += new System.EventHandler(this.OpenSettings);
-            this.menuItem3 = new MenuItem() { Text = "A-Cipherを終了する" };
-            this.menuItem3.Click += new System.EventHandler(this.ExitApplication);
-            this.menuItem4 = new MenuItem() { Text = "検知を一時停止する" };
-            this.menuItem4.Click += new System.EventHandler(this.StopAutoEncryption);
+            this.menuItemOpen = new MenuItem() { Text = "開く" };
+            this.menuItemOpen.Click += new System.EventHandler(this.OpenMainWindow);
+            this.menuItemSettings = new MenuItem() { Text = "設定" };
+            this.menuItemSettings.Click += new System.EventHandler(this.OpenSettings);
+            this.menuItemExit = new MenuItem() { Text = "A-Cipherを終了する" };
+            this.menuItemExit.Click += new System.EventHandler(this.ExitApplication);
+            this.menuItemPause = new MenuItem() { Text = "検知を一時停止する" };
+            this.menuItemPause.Click += new System.EventHandler(this.StopAutoEncryption);
             // Hidden until SetDisplayedItems decides on popup.
-            this.menuItem4.Visible = false;
+            this.menuItemPause.Visible = false;
             this.menuSeparator = new MenuItem("-");
             this.menuSeparator.Visible = false;
 
@@ -66,18 +66,18 @@ namespace USB_Encrypt_App
             {
                 // The menu is built once from App.IsActive. It is not rebuilt if activation
                 // changes later.
-                this.contextMenu1.MenuItems.AddRange(new MenuItem[] { this.menuItem4, this.menuSeparator, this.menuItem1, this.menuItem2, this.menuItem3 });
+                this.contextMenu.MenuItems.AddRange(new MenuItem[] { this.menuItemPause, this.menuSeparator, this.menuItemOpen, this.menuItemSettings, this.menuItemExit });
                 this.notifyIcon.DoubleClick += new System.EventHandler(this.OpenMainWindow);
-                this.contextMenu1.Popup += new System.EventHandler(this.SetDisplayedItems);
+                this.contextMenu.Popup += new System.EventHandler(this.SetDisplayedItems);
             }
             else
             {
-                this.contextMenu1.MenuItems.AddRange(new MenuItem[] { this.menuItemLicense, this.menuItem3 });
+                this.contextMenu.MenuItems.AddRange(new MenuItem[] { this.menuItemLicense, this.menuItemExit });
                 this.notifyIcon.DoubleClick += new System.EventHandler(this.OpenLicenseInput);
             }
 
             // タスクトレイアイコンに設定画面表示用のコンテキストメニューを設定
-            this.notifyIcon.ContextMenu = this.contextMenu1;
+            this.notifyIcon.ContextMenu = this.contextMenu;
 
             // アイコンファイルをハンドルに代入
             this.IconHandles = new Dictionary<string, Icon> { { "KeyIcon", new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "key.ico")) } };
@@ -99,12 +99,12 @@ namespace USB_Encrypt_App
             // while a watcher exists.
             if (App.Watcher == null)
             {
-                this.menuItem4.Visible = false;
+                this.menuItemPause.Visible = false;
                 this.menuSeparator.Visible = false;
                 return;
             }
 
-            this.menuItem4.Visible = true;
+            this.menuItemPause.Visible = true;
             this.menuSeparator.Visible = true;
         }
 
