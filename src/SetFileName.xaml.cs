@@ -186,7 +186,6 @@ namespace USB_Encrypt_App
                     }
 
                     string directory = Path.GetDirectoryName(name);
-                    string extension = Path.GetExtension(name);
                     // The target folder must already exist. It is never created here.
                     if (!Directory.Exists(directory))
                     {
