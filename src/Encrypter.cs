@@ -268,7 +268,7 @@ namespace USB_Encrypt_App
                 // Set when the archive task ends. On failure the task has not run to completion, so
                 // the checksum record, source deletion, history entry and password hand-off are all
                 // skipped.
-                var _reset = new ManualResetEvent(false);
+                var saveEnded = new ManualResetEvent(false);
                 ThreadPool.QueueUserWorkItem(new WaitCallback(
                     (sender) =>
                     {
@@ -279,11 +279,11 @@ namespace USB_Encrypt_App
                             // is handled below.
                             zipProg.Wait();
                             zipProg.Dispose();
-                            _reset.Set();
+                            saveEnded.Set();
                         }
                         catch (Exception error)
                         {
-                            _reset.Set();
+                            saveEnded.Set();
                             System.Console.WriteLine(error);
                             App.WriteLog(error);
                             // The progress window was created on the UI thread, so it is closed
@@ -317,7 +317,7 @@ namespace USB_Encrypt_App
                 ThreadPool.QueueUserWorkItem(new WaitCallback(
                     (sender) =>
                     {
-                        _reset.WaitOne();
+                        saveEnded.WaitOne();
                         if (zipProg.Status != TaskStatus.RanToCompletion)
                         {
                             return;
@@ -424,7 +424,7 @@ namespace USB_Encrypt_App
                                     // クリップボードへの復号キー添付
                                     AttachToClipboard(pass);
                                 }
-                                _reset.Set();
+                                saveEnded.Set();
 
                             })
                         );
