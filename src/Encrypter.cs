@@ -279,11 +279,9 @@ namespace USB_Encrypt_App
                             // is handled below.
                             zipProg.Wait();
                             zipProg.Dispose();
-                            saveEnded.Set();
                         }
                         catch (Exception error)
                         {
-                            saveEnded.Set();
                             System.Console.WriteLine(error);
                             App.WriteLog(error);
                             // The progress window was created on the UI thread, so it is closed
@@ -307,6 +305,7 @@ namespace USB_Encrypt_App
                         }
                         finally
                         {
+                            saveEnded.Set();
                             zipper.Dispose();
                         }
                     }
